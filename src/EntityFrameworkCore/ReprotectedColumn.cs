@@ -1,0 +1,3 @@
+namespace Elladex.SecretProtection.EntityFrameworkCore;
+
+public sealed record ReprotectedColumn(string Table, string Column, int RowsRead, int RowsUpdated);
