@@ -16,7 +16,8 @@ public static class SecretReprotectionExtensions
         CancellationToken cancellationToken = default)
     {
         var columns = new List<ReprotectedColumn>();
-        foreach (var column in FindProtectedColumns(context.Model))
+        // Every protected column is checked before the first one is rewritten.
+        foreach (var column in FindProtectedColumns(context.Model).ToList())
             columns.Add(await ReprotectColumnAsync(context, column, cancellationToken).ConfigureAwait(false));
 
         return columns;
